@@ -223,6 +223,7 @@ namespace acpcryptk
 				// GetBytes fills the whole array from a cryptographically secure generator; a size
 				// of 0 copies nothing and still returns SMTPC_CRYPT_OK.
 				rcsp.GetBytes(b);
+				rcsp.Dispose();
 
 				Marshal.Copy(
 					b,
@@ -366,6 +367,7 @@ namespace acpcryptk
 				cs.Clear();
 				cs.Close();
 				En.Dispose();
+				Aes.Dispose();
 				ms.Close();
 
 				lRet = SMTPC_CRYPT_OK;
@@ -453,6 +455,9 @@ namespace acpcryptk
 				}
 				catch (CryptographicException)
 				{
+					cs.Clear();
+					Dec.Dispose();
+					Aes.Dispose();
 					return SMTPC_CRYPT_NG;
 				}
 
@@ -483,6 +488,7 @@ namespace acpcryptk
 
 				ms.Close();
 				Dec.Dispose();
+				Aes.Dispose();
 				ms.Close();
 
 				try
