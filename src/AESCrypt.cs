@@ -262,14 +262,14 @@ namespace acpcryptk
 				Aes.BlockSize = 128;
 				// Rijndael allows other block sizes, but AES fixes the block at 128 bits, so every
 				// IV and every ciphertext block is 16 bytes (128 / 8).
-				int nBloackByte = (int)( Aes.BlockSize / 8 );
+				int nBlockByte = (int)( Aes.BlockSize / 8 );
 				Aes.KeySize = lKeySize;
 				Aes.Mode = CipherMode.CBC;
 				Aes.Padding = PaddingMode.PKCS7;
 				// The key buffer is sized from KeySize, so a 256-bit call reads exactly 32 bytes
 				// from pucKey; the caller must supply at least that many.
 				byte[] bKey = new byte[Aes.KeySize / 8];
-				byte[] bIv = new byte[nBloackByte];
+				byte[] bIv = new byte[nBlockByte];
 
 				//--------------------
 				// Get plain .
@@ -299,7 +299,7 @@ namespace acpcryptk
 					(IntPtr)pucIv,
 					bIv,
 					0,
-					nBloackByte
+					nBlockByte
 				);
 
 				// The IV and the key are set only after both buffers are filled from native
@@ -398,12 +398,12 @@ namespace acpcryptk
 					new AesCryptoServiceProvider();
 
 				Aes.BlockSize = 128;
-				int nBloackByte = (int)( Aes.BlockSize / 8 );
+				int nBlockByte = (int)( Aes.BlockSize / 8 );
 				Aes.KeySize = lKeySize;
 				Aes.Mode = CipherMode.CBC;
 				Aes.Padding = PaddingMode.PKCS7;
 				byte[] bKey = new byte[Aes.KeySize / 8];
-				byte[] bIv = new byte[nBloackByte];
+				byte[] bIv = new byte[nBlockByte];
 
 				//--------------------
 				// Get encrypted source .
@@ -430,7 +430,7 @@ namespace acpcryptk
 					(IntPtr)pucIv,
 					bIv,
 					0,
-					nBloackByte
+					nBlockByte
 				);
 
 				Aes.IV = bIv;
