@@ -170,7 +170,7 @@ namespace acpcryptk
 
 					byte[ ] dest = objSHA.ComputeHash(
 						plain,
-						(int)0,
+						0,
 						lPlain
 					);
 
@@ -262,7 +262,7 @@ namespace acpcryptk
 				Aes.BlockSize = 128;
 				// Rijndael allows other block sizes, but AES fixes the block at 128 bits, so every
 				// IV and every ciphertext block is 16 bytes (128 / 8).
-				int nBlockByte = (int)( Aes.BlockSize / 8 );
+				int nBlockByte = Aes.BlockSize / 8;
 				Aes.KeySize = lKeySize;
 				Aes.Mode = CipherMode.CBC;
 				Aes.Padding = PaddingMode.PKCS7;
@@ -398,7 +398,7 @@ namespace acpcryptk
 					new AesCryptoServiceProvider();
 
 				Aes.BlockSize = 128;
-				int nBlockByte = (int)( Aes.BlockSize / 8 );
+				int nBlockByte = Aes.BlockSize / 8;
 				Aes.KeySize = lKeySize;
 				Aes.Mode = CipherMode.CBC;
 				Aes.Padding = PaddingMode.PKCS7;
